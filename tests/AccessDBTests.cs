@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using Mono.Data.Sqlite;
 using Xunit;
@@ -109,13 +108,7 @@ namespace SsmMigration.Tests
 
         private string[] RunAccessDB()
         {
-            ProcessStartInfo info = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "AccessDB.exe") + "\" " + _folder);
-            info.UseShellExecute = false;
-            using (Process process = Process.Start(info))
-            {
-                process.WaitForExit();
-                Assert.Equal(0, process.ExitCode);
-            }
+            Assert.Equal(0, SsmHost.Run("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "AccessDB.exe") + "\" " + _folder).Item1);
             return File.ReadAllLines(_folder + "CameraList.txt");
         }
 
