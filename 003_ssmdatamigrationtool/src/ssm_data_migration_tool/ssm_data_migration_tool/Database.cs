@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using ExportTool;
 using Npgsql;
 using NpgsqlTypes;
 
@@ -884,7 +885,7 @@ COST 100;
             {
                 Directory.CreateDirectory(outputFolder);
             }
-            ImportTask.runExternal(getPostgreBinDirectory() + @"\pg_dump.exe", String.Format(@"-p {0} -U {1} -t component_migration -t channel_migration -Fc -f ""{2}\{3}_{4}.backup"" {5}",
+            ExportTask.runExternal(getPostgreBinDirectory() + @"\pg_dump.exe", String.Format(@"-p {0} -U {1} -t component_migration -t channel_migration -Fc -f ""{2}\{3}_{4}.backup"" {5}",
             DbPort, DbUser, outputFolder, ipAddress, comment, DbName));
         }
 
@@ -897,7 +898,7 @@ COST 100;
                 throw new Exception("SM Migration file does not exist");
             }
 
-            ImportTask.runExternal(getPostgreBinDirectory() + @"\pg_restore.exe", String.Format(
+            ExportTask.runExternal(getPostgreBinDirectory() + @"\pg_restore.exe", String.Format(
                 @"-p {0} -U {1} -d {2} -x ""{3}""",
                 DbPort, DbUser, DbName, fileName));
         }
