@@ -2,7 +2,6 @@ using AuthorLib;
 using EncryptLib;
 using IVD.Auth;
 using IVD.Common;
-using IVD.Common.Resource;
 using System;
 using System.Management;
 

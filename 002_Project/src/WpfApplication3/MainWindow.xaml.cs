@@ -10,11 +10,8 @@ using Microsoft.Win32;
 using System.IO;
 using System.IO.Ports;
 using System.Windows;
-using DraveVik.Node;
 using DraveVik.Register;
-using VRFSystem;
 using IVD.Common;
-using IVD.Common.LanguageManager;
 using System.Diagnostics;
 
 namespace ExportTool
