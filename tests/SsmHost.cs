@@ -87,7 +87,7 @@ insert into ssm_rule_action (rule_id, action, actuator_type, parameter, target, 
             }
         }
 
-        public static NpgsqlConnection Connect(ExportTask task)
+        private static NpgsqlConnection Connect(ExportTask task)
         {
             NpgsqlConnection conn = new NpgsqlConnection(string.Format("Host=localhost;Port={0};Username={1};Password={2};Database={3}",
                 task.DbPort, task.DbUser, task.DbPassword, task.DbName));
