@@ -1,6 +1,8 @@
 // Stand-in for the maker's licence libraries IVD.Auth, AuthorLib and EncryptLib (not to be had),
-// with only the members that RegisterHelper calls. DecryptRegisterCode always refuses: no register
-// code is ever decrypted here, so RegisterHelper's check stays in force.
+// with only the members that RegisterHelper calls. DecryptRegisterCode throws for every code, so
+// RegisterHelper.GetCurrentAuthLevel answers EAuthLevel.Unknow: this stand-in decrypts no register code
+// and makes none, and MainWindow.CheckAuthority keeps its own rule: it refuses only EAuthLevel.None
+// and a missing DraveVik.exe.Config.
 using System;
 using System.Web.Script.Serialization;
 
