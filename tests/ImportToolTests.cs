@@ -46,16 +46,23 @@ namespace SsmMigration.Tests
         public void ImportMigratesComponentsAndDomainUnderThisServer()
         {
             string[] files = ExportFrom160();
+            ExportTask task = new ExportTask();
+            // An NVR of another server, whose camera keeps its oid.
+            SsmHost.Execute(task, @"
+insert into ssm_device_base_entity (guid, parent_guid, recorder_type, type, entity_type, name, oid, deleted)
+    values ('other-nvr', 'other-server', 1, 4098, 6, 'Other NVR', '0001', false);
+insert into ssm_device_base_entity (guid, parent_guid, type, entity_type, name, device_id, oid, deleted)
+    values ('other-camera', 'other-nvr', 8192, 7, 'Gate', 'mac-other', '000100050000', false);");
 
             Tuple<int, string> import = Import(files);
 
             Assert.Equal(0, import.Item1);
-            ExportTask task = new ExportTask();
             string server = Rows(task, "select guid from ssm_local_server");
             string domain = Rows(task, "select guid from ssm_domain where parent_guid = '00000000-0000-0000-0000-000000000000'");
             Assert.Equal(
                 "camera-1,nvr,000100010000,7,XNO-6010R; camera-2,nvr,000100020000,7,XNO-6010R; camera-3,rs,000100010000,7,XND-6080; " +
-                "nvr," + server + ",0001,6,Elmebex; rs," + server + ",0002,6,Elmebex",
+                "nvr," + server + ",0001,6,Elmebex; other-camera,other-nvr,000100050000,7,Gate; other-nvr,other-server,0001,6,Other NVR; " +
+                "rs," + server + ",0002,6,Elmebex",
                 Rows(task, "select guid, parent_guid, oid, entity_type, coalesce(vendor_name, name) from ssm_device_base_entity order by guid"));
             Assert.Equal("nvr; rs", Rows(task, "select guid from ssm_component order by guid"));
             Assert.Equal("camera-1,site; camera-2,; camera-3,", Rows(task, "select guid, site_guid from ssm_device_base_entity d join ssm_channel c using (guid) order by guid"));
@@ -70,7 +77,8 @@ namespace SsmMigration.Tests
             Assert.Equal("4,camera-1,layout", Rows(task, "select index, source_guid, target_guid from ssm_layout_channel"));
             Assert.Equal("layout,group", Rows(task, "select source_guid, target_guid from ssm_usergroup_layout"));
             Assert.Equal("Motion,True", Rows(task, "select name, enable from ssm_rule where guid = 'rule'"));
-            Assert.Equal("camera-1,rule,[1,3]," + server, Rows(task, "select source, ssm_rule_guid, event_types, source_server_guid from ssm_rule_event"));
+            Assert.Equal("camera-1,rule,[1,3]," + server + "; camera-1,rule-2,[2]," + server,
+                Rows(task, "select source, ssm_rule_guid, event_types, source_server_guid from ssm_rule_event order by ssm_rule_guid"));
             Assert.Equal("9,camera-3,rule", Rows(task, "select action, target, parent_guid from ssm_action"));
             Assert.Equal("", Rows(task, "select tablename from pg_tables where tablename like '%_migration'"));
         }

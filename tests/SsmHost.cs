@@ -22,7 +22,7 @@ namespace SsmMigration.Tests
         public static readonly string Root = FindRoot();
 
         // SSM 1.60 rows: an MG server with an NVR of two cameras (one device) and a Recording Server
-        // with a camera, and a domain with a user group, user, site, layout and rule.
+        // with a camera, and a domain with a user group, user, site, layout and two rules on one camera.
         public const string Rows160 = @"
 insert into ssm_system (guid, parent_guid, deleted) values ('system', '00000000-0000-0000-0000-000000000000', false);
 insert into ssm_domain (guid, system_guid, deleted) values ('domain', 'system', false);
@@ -43,8 +43,8 @@ insert into ssm_layout (guid, parent_guid, name, type, layout_type, pattern_id, 
     values ('layout', 'domain', 'Lobby layout', 0, 0, 12, 0, 7);
 insert into ssm_layout_channel (channel_guid, layout_guid, profile, index) values ('camera-1', 'layout', 0, 4);
 insert into ssm_usergroup_layout_mapping (user_group_guid, layout_guid) values ('group', 'layout');
-insert into ssm_rule (rule_id, name, is_enable, rule_type) values ('rule', 'Motion', true, 1);
-insert into ssm_rule_event (rule_id, source, source_parent, type) values ('rule', 'camera-1', 'nvr', 1), ('rule', 'camera-1', 'nvr', 3);
+insert into ssm_rule (rule_id, name, is_enable, rule_type) values ('rule', 'Motion', true, 1), ('rule-2', 'Tampering', true, 1);
+insert into ssm_rule_event (rule_id, source, source_parent, type) values ('rule', 'camera-1', 'nvr', 1), ('rule', 'camera-1', 'nvr', 3), ('rule-2', 'camera-1', 'nvr', 2);
 insert into ssm_rule_action (rule_id, action, actuator_type, parameter, target, target_parent) values ('rule', 10, 0, 'preset', 'camera-3', 'rs');
 ";
 

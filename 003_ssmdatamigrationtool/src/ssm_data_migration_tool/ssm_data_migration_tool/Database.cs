@@ -407,7 +407,7 @@ end loop;
 close cur; 
 
 update ssm_usergroup set permission = 4294967295 where guid = (select parent_guid from ssm_user where user_id = 'admin' and deleted = false); 
-update ssm_layout set parent_guid = (select guid from ssm_domain where deleted = false) where parent_guid is null; 
+update ssm_layout set parent_guid = (select guid from ssm_domain where deleted = false and parent_guid = '00000000-0000-0000-0000-000000000000') where parent_guid is null; 
 update ssm_layout set type = 268435462 where type = 0; 
 
 CREATE EXTENSION ""uuid-ossp""; 
@@ -462,20 +462,21 @@ $$ LANGUAGE SQL IMMUTABLE;
 CREATE TABLE ssm_rule_event_types 
 ( 
 ssm_rule_event_guid character varying(255) NOT NULL, 
+ssm_rule_guid character varying(255), 
 types text 
 ) 
 WITH( 
 OIDS= FALSE 
 ); 
 
-open cur for select max(source), source from rule_event_migration group by source; 
+open cur for select max(source), source, rule_id from rule_event_migration group by source, rule_id; 
 loop 
-fetch cur into ssm_source_guid, ssm_guid; 
+fetch cur into ssm_source_guid, ssm_guid, ssm_parent_guid; 
 exit when NOT FOUND; 
 
 ssm_type_array := '['; 
 
-open cur1 for select type from rule_event_migration where source = ssm_guid; 
+open cur1 for select type from rule_event_migration where source = ssm_guid and rule_id = ssm_parent_guid; 
 loop 
 fetch cur1 into ssm_type; 
 exit when NOT FOUND; 
@@ -487,12 +488,12 @@ close cur1;
 ssm_type_array := substring(ssm_type_array from 0 for last_post(ssm_type_array, ',')); 
 ssm_type_array := ssm_type_array || ']'; 
 
-insert into ssm_rule_event_types(ssm_rule_event_guid, types) values(ssm_source_guid, ssm_type_array); 
+insert into ssm_rule_event_types(ssm_rule_event_guid, ssm_rule_guid, types) values(ssm_source_guid, ssm_parent_guid, ssm_type_array); 
 
 end loop; 
 close cur; 
 
-open cur for select distinct source, source_parent, rule_id, b.types from rule_event_migration as a join ssm_rule_event_types as b on a.source = b.ssm_rule_event_guid;  
+open cur for select distinct source, source_parent, rule_id, b.types from rule_event_migration as a join ssm_rule_event_types as b on a.source = b.ssm_rule_event_guid and a.rule_id = b.ssm_rule_guid;  
 loop 
 fetch cur into ssm_guid, ssm_parent_guid,ssm_source_guid,ssm_type_array;  
 exit when NOT FOUND; 
@@ -766,7 +767,7 @@ fetch cur2 into ssm_guid, ssm_sub_string;
 exit when NOT FOUND; 
  
 if (ssm_type = 8192) then 
-ssm_oid := '0001000'||ssm_number||'0000'; 
+ssm_oid := '0001'||lpad(ssm_number::text, 4, '0')||'0000'; 
 	ssm_sub_string := '1'; 
 elseif(ssm_type = 8193) then 
 ssm_oid := '0004000'||ssm_sub_string||'0000'; 
@@ -788,7 +789,7 @@ close cur;
  
 -- for NVR or DVR 
 open cur for select count(device_id), type, device_id from ssm_device_base_entity 
-	where parent_guid in (select guid from ssm_device_base_entity where recorder_type = 1 or recorder_type = 3 and parent_guid = (select guid from ssm_local_server) and deleted = false) and (type = 8192 or type = 8193 or type = 8194) and deleted = false group by type, device_id; 
+	where parent_guid in (select guid from ssm_device_base_entity where (recorder_type = 1 or recorder_type = 3) and parent_guid = (select guid from ssm_local_server) and deleted = false) and (type = 8192 or type = 8193 or type = 8194) and deleted = false group by type, device_id; 
 loop 
 fetch cur into ssm_count, ssm_type, ssm_device_id; 
 exit when NOT FOUND; 
