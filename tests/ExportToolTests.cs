@@ -63,19 +63,43 @@ namespace SsmMigration.Tests
             ExportTask task = new ExportTask();
             SsmHost.Execute(task, @"
 insert into ssm_server (guid, type, tcp, deleted) values ('mg', 4097, '10.0.0.1', false);
-insert into ssm_component (guid, parent_guid, recorder_type, deleted) values ('nvr-1', 'mg', 1, false), ('nvr-2', 'mg', 3, false);
+insert into ssm_component (guid, parent_guid, recorder_type, deleted) values ('nvr-1', 'mg', 1, false), ('nvr-2', 'mg', 3, false),
+    ('nvr-3', 'mg', 1, false), ('nvr-4', 'mg', 1, false), ('nvr-5', 'mg', 3, false);
 insert into ssm_channel (guid, parent_guid, type, mac_address, deleted)
-    select 'camera-' || n, case when n = 0 then 'nvr-2' else 'nvr-1' end, 8192, 'mac-' || n, false from generate_series(0, 3000) n;");
+    select 'camera-' || n, case when n = 0 then 'nvr-5' else 'nvr-1' end, 8192, 'mac-' || n, false from generate_series(0, 6000) n;");
             task.OutputFolder = _outputFolder;
 
             Assert.Equal(new[] { "Exporting" }, SsmHost.CloseMessageBoxes(task.executeBackup));
 
-            Assert.Equal(new[] { "10.0.0.1_NVRorDVR_1.nvd", "10.0.0.1_NVRorDVR_2.nvd", "Domain.domain" }, OutputFiles());
-            Tuple<int, string> second = SsmHost.Run(Path.Combine(SsmHost.Root, "stubs", "ssm", "pg_restore.exe"),
-                "--data-only -t component_migration -t channel_migration -f - \"" + Path.Combine(_outputFolder, "10.0.0.1_NVRorDVR_2.nvd") + "\"");
-            Assert.Contains("nvr-2", second.Item2);
-            Assert.Contains("camera-0", second.Item2);
-            Assert.DoesNotContain("nvr-1", second.Item2);
+            // Six thousand and one cameras make three parts: five recorders go two, two and one.
+            Assert.Equal(new[] { "10.0.0.1_NVRorDVR_1.nvd", "10.0.0.1_NVRorDVR_2.nvd", "10.0.0.1_NVRorDVR_3.nvd", "Domain.domain" }, OutputFiles());
+            Tuple<int, string> third = SsmHost.Run(Path.Combine(SsmHost.Root, "stubs", "ssm", "pg_restore.exe"),
+                "--data-only -t component_migration -t channel_migration -f - \"" + Path.Combine(_outputFolder, "10.0.0.1_NVRorDVR_3.nvd") + "\"");
+            Assert.Contains("nvr-5", third.Item2);
+            Assert.Contains("camera-0", third.Item2);
+            Assert.DoesNotContain("nvr-4", third.Item2);
+            Assert.DoesNotContain("nvr-1", third.Item2);
+        }
+
+        [Fact]
+        public void SystemManagerExportReportsAFolderOrDatabaseThatFailsAndRunsAgain()
+        {
+            SsmHost.Use(160);
+            string properties = Path.Combine(Path.GetDirectoryName(new ExportTask().GetRSPath()), "SystemManager", "config", "application.properties");
+            string password = File.ReadAllText(properties);
+            File.WriteAllText(properties, "spring.datasource.password=wrong");
+            ExportTask task = new ExportTask();
+            File.WriteAllText(properties, password);
+            task.OutputFolder = _outputFolder;
+
+            Assert.Equal(new[] { "Warning", "Warning" }, SsmHost.CloseMessageBoxes(task.executeBackup));
+
+            task = new ExportTask();
+            File.WriteAllText(Path.Combine(_outputFolder, "file"), "a file");
+            task.OutputFolder = Path.Combine(_outputFolder, "file", "export");
+            Assert.Equal(new[] { "Warning" }, SsmHost.CloseMessageBoxes(task.executeBackup));
+            task.OutputFolder = _outputFolder;
+            Assert.Equal(new[] { "Exporting" }, SsmHost.CloseMessageBoxes(task.executeBackup));
         }
 
         [Fact]

@@ -48,19 +48,28 @@ namespace ExportTool
         {
             if(LockRun())
             {
-                if (!Directory.Exists(OutputFolder))
-                    Directory.CreateDirectory(OutputFolder);
+                try
+                {
+                    if (!Directory.Exists(OutputFolder))
+                        Directory.CreateDirectory(OutputFolder);
 
-                if (SsmVersion==160)
-                {
-                    Database db = new Database(DbPort, DbName, DbUser, DbPassword);
-                    db.migrationDataBackup(OutputFolder);
-                } else
-                {
-                    MessageBox.Show("SSM version is not 1.60.x. Check your version of SSM.", "Warning", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                    if (SsmVersion==160)
+                    {
+                        Database db = new Database(DbPort, DbName, DbUser, DbPassword);
+                        db.migrationDataBackup(OutputFolder);
+                    } else
+                    {
+                        MessageBox.Show("SSM version is not 1.60.x. Check your version of SSM.", "Warning", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                    }
                 }
-                
-                UnlockRun();
+                catch (Exception ex)
+                {
+                    MessageBox.Show("Exporting database of System Manager is failed : \n" + ex.Message, "Warning", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                }
+                finally
+                {
+                    UnlockRun();
+                }
                 return;
             }
 
@@ -206,9 +215,11 @@ namespace ExportTool
 
         private object ReadRegistry(string subKey, string KeyName)
         {
-            RegistryKey rk = Registry.LocalMachine.OpenSubKey(subKey);
-            if (rk == null) return null;
-            return rk.GetValue(KeyName.ToUpper());
+            using (RegistryKey rk = Registry.LocalMachine.OpenSubKey(subKey))
+            {
+                if (rk == null) return null;
+                return rk.GetValue(KeyName.ToUpper());
+            }
         }
 
         public void InitDbEnvironment()

@@ -55,7 +55,7 @@ namespace ExportTool
             DbUser = dbUser;
             DbPassword = dbPassword;
 
-            ConnString = string.Format("Host={0};Port={1};Username={2};Password={3};Database={4}", "localhost", DbPort, DbUser, DbPassword, DbName);
+            ConnString = new NpgsqlConnectionStringBuilder { Host = "localhost", Port = DbPort, Username = DbUser, Password = DbPassword, Database = DbName }.ConnectionString;
             conn = new NpgsqlConnection(ConnString);
         }
 
@@ -328,7 +328,7 @@ namespace ExportTool
             if (source.Count % dividedValue == 0)
                 nvrPartCount = source.Count / dividedValue;
             else
-                nvrPartCount = (source.Count / dividedValue) + source.Count % dividedValue;
+                nvrPartCount = (source.Count / dividedValue) + 1;
 
             var list = new List<List<string>>();
             for (var i = 0; i < source.Count; i += nvrPartCount)

@@ -849,7 +849,7 @@ COST 100;
             DbName = dbName;
             DbUser = dbUser;
             DbPassword = dbPassword;
-            ConnString = String.Format("Host=localhost;Port={0};Username={1};Password={2};Database={3};Timeout=360;CommandTimeout=360", DbPort, DbUser, DbPassword, DbName);
+            ConnString = new NpgsqlConnectionStringBuilder { Host = "localhost", Port = DbPort, Username = DbUser, Password = DbPassword, Database = DbName, Timeout = 360, CommandTimeout = 360 }.ConnectionString;
         }
 
         public void create()

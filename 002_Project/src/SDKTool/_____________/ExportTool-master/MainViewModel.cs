@@ -516,7 +516,7 @@ namespace ExportTool
             AddChooseTableChilds(this.ChooseTables, tempChooseTables);
             Thread.Sleep(1000);
 
-            _readChoosed();//读取上次选择
+            _asyncContext.AsyncPost(x => _readChoosed(), null);//读取上次选择
             ExportBTEnable = true;
         }
         /// <summary>
@@ -708,7 +708,11 @@ namespace ExportTool
                             string sql = GetTableColumn(devdb.DeviceVarSetDb, _startTime, t, isMainControl, 0);
                             sql = "insert into [" + name + "$]" + sql;
                             DateTime temntime2 = DateTime.Now;
-                            ExecuteSQLToExcel(sql, temStart, temEnd, false);
+                            if (!ExecuteSQLToExcel(sql, temStart, temEnd, true))
+                            {
+                                ExportBTEnable = true;
+                                return;
+                            }
                             Console.WriteLine("写入文件花销：" + (DateTime.Now - temntime2).TotalSeconds);//0.05
                         }
                     }
