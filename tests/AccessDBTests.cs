@@ -106,9 +106,14 @@ namespace SsmMigration.Tests
             }
         }
 
+        private int StartAccessDB()
+        {
+            return SsmHost.Run("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "AccessDB.exe") + "\" " + _folder).Item1;
+        }
+
         private string[] RunAccessDB()
         {
-            Assert.Equal(0, SsmHost.Run("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "AccessDB.exe") + "\" " + _folder).Item1);
+            Assert.Equal(0, StartAccessDB());
             return File.ReadAllLines(_folder + "CameraList.txt");
         }
 
@@ -130,16 +135,27 @@ namespace SsmMigration.Tests
         }
 
         [Fact]
-        public void CameraWithoutDeviceGetsBlankIpAndMissingMasterGivesEmptyList()
+        public void CameraWithoutDeviceGetsBlankIp()
         {
-            string[] empty = RunAccessDB();
-            Assert.Empty(empty);
-
             CreateMaster(new object[][] { Camera(3, "0F0F0F0F0F0F0003", "9", 0x2) }, new object[0][], 1);
 
             string[] lines = RunAccessDB();
 
             Assert.Equal(new[] { "0F0F0F0F0F0F0003, ,B,0,30,6df74835-f5ed-42b9-bf89-9092111672c0,2,True,False,1,2,3,4,5,6,7,8,9,0,0,True,0" }, lines);
+        }
+
+        [Fact]
+        public void MissingOrUnreadableMasterFailsAndWritesNoList()
+        {
+            Assert.Equal(1, StartAccessDB());
+            Assert.False(File.Exists(_folder + "CameraList.txt"));
+
+            object[] unreadable = Camera(2, "0A0B0C0D0E0F0002", "8", 0);
+            unreadable[12] = DBNull.Value;
+            CreateMaster(new object[][] { Camera(1, "0A0B0C0D0E0F0001", "7", 0), unreadable }, new object[0][], 0);
+
+            Assert.Equal(1, StartAccessDB());
+            Assert.False(File.Exists(_folder + "CameraList.txt"));
         }
     }
 }

@@ -105,5 +105,10 @@ namespace System.Data.OleDb
         {
             return _reader.GetValue(ordinal);
         }
+
+        public void Close()
+        {
+            _reader.Close();
+        }
     }
 }

@@ -226,6 +226,7 @@ namespace AccessDB
 
                     lstCamera.Add(cameraInfo);
                 }
+                reader.Close();
             }
             catch (System.Exception)
             {
@@ -261,6 +262,7 @@ namespace AccessDB
                         }
                     }
                 }
+                reader.Close();
             }
             catch (System.Exception)
             {
@@ -309,6 +311,7 @@ namespace AccessDB
                         }
                     }
                 }
+                reader.Close();
             }
             catch (System.Exception)
             {
@@ -337,6 +340,7 @@ namespace AccessDB
                 {
                     _boverwrite = ((int)(reader.GetValue(23)) > 0 ? true : false);
                 }
+                reader.Close();
             }
             catch (System.Exception)
             {
@@ -362,12 +366,18 @@ namespace AccessDB
 
             db = new Access();
             lstCamera = new List<MEDIA_CHANNEL>();
-            db.Open(path);
-            db.GetCameraTable(lstCamera);
-            db.GetScheduleTable(lstCamera);
-            db.GetDeviceTable(lstCamera);
-            db.GetDriveTable();
+            bool isRead = db.Open(path)
+                && db.GetCameraTable(lstCamera)
+                && db.GetScheduleTable(lstCamera)
+                && db.GetDeviceTable(lstCamera)
+                && db.GetDriveTable();
             db.Close();
+            if (!isRead)
+            {
+                Console.WriteLine("Reading " + path + "MS_MASTER.mdb is failed");
+                Environment.ExitCode = 1;
+                return;
+            }
 
             using (StreamWriter sw = new StreamWriter(path + "CameraList.txt"))
             {
@@ -377,11 +387,11 @@ namespace AccessDB
                     {
                         camera.id = " ";
                     }
-                    else if (camera.ip.CompareTo("") == 0)
+                    if (camera.ip.CompareTo("") == 0)
                     {
                         camera.ip = " ";
                     }
-                    else if (camera.scheduleId.CompareTo("") == 0)
+                    if (camera.scheduleId.CompareTo("") == 0)
                     {
                         camera.scheduleId = " ";
                     }
