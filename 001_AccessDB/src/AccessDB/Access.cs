@@ -58,13 +58,13 @@ namespace AccessDB
     {
         public DRIVE_INDEX[] DRIVE_ALL;
         private OleDbConnection _conn;
-        private bool _isChanged;
+        private bool _isOpen;
         private bool _boverwrite;
 
         public Access()
         {
             _conn = null;
-            _isChanged = false;
+            _isOpen = false;
             _boverwrite = true;
             DRIVE_ALL = new DRIVE_INDEX[] {
                 DRIVE_INDEX.A,
@@ -105,7 +105,7 @@ namespace AccessDB
                 }
                 _conn.Dispose();
             }
-            _isChanged = false;
+            _isOpen = false;
         }
 
         public bool Open(String strPath)
@@ -123,18 +123,18 @@ namespace AccessDB
 
                 if (_conn.State != System.Data.ConnectionState.Open)
                 {
-                    _isChanged = false;
+                    _isOpen = false;
                 }
                 else
                 {
-                    _isChanged = true;
+                    _isOpen = true;
                 }
             }
             catch (System.Exception)
             {
-                return _isChanged;
+                return _isOpen;
             }
-            return _isChanged;
+            return _isOpen;
         }
 
         public bool Close()
@@ -146,13 +146,13 @@ namespace AccessDB
 
             if (_conn.State != System.Data.ConnectionState.Open)
             {
-                _isChanged = false;
+                _isOpen = false;
             }
             else
             {
-                _isChanged = true;
+                _isOpen = true;
             }
-            return _isChanged;
+            return _isOpen;
         }
 
         public bool GetCameraTable(List<MEDIA_CHANNEL> lstCamera)
@@ -161,7 +161,7 @@ namespace AccessDB
             OleDbDataReader reader;
             MEDIA_CHANNEL cameraInfo;
 
-            if (_isChanged == false || _conn == null)
+            if (_isOpen == false || _conn == null)
             {
                 return false;
             }
@@ -182,16 +182,14 @@ namespace AccessDB
                     cameraInfo.uid = (index - 1).ToString();
                     cameraInfo.scheduleId = reader.GetValue(10).ToString();
 
-                    String strDrive;
                     int drives = (int)(reader.GetValue(39));
                     if (drives != 0)
                     {
-                        for (int i = 0; i < 26; i++)
+                        for (int i = 0; i < DRIVE_ALL.Length; i++)
                         {
                             if ((drives & (int)DRIVE_ALL[i]) == (int)DRIVE_ALL[i])
                             {
-                                strDrive = ((char)('A' + i)).ToString();
-                                cameraInfo.disks = cameraInfo.disks + strDrive;
+                                cameraInfo.disks = cameraInfo.disks + (char)('A' + i);
                             }
                         }
                     }
@@ -240,7 +238,7 @@ namespace AccessDB
             OleDbCommand cmd;
             OleDbDataReader reader;
 
-            if (_isChanged == false || _conn == null)
+            if (_isOpen == false || _conn == null)
             {
                 return false;
             }
@@ -276,7 +274,7 @@ namespace AccessDB
             OleDbCommand cmd;
             OleDbDataReader reader;
 
-            if (_isChanged == false || _conn == null)
+            if (_isOpen == false || _conn == null)
             {
                 return false;
             }
@@ -325,7 +323,7 @@ namespace AccessDB
             OleDbCommand cmd;
             OleDbDataReader reader;
 
-            if (_isChanged == false || _conn == null)
+            if (_isOpen == false || _conn == null)
             {
                 return false;
             }

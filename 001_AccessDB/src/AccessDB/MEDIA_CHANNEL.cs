@@ -29,7 +29,7 @@ namespace AccessDB
             this.disks = "";
             this.retentionPeriod = 0;
             this.protocol = 0;
-            this.duration = new MEDIA_RECORD_DURATION[6];
+            this.duration = new MEDIA_RECORD_DURATION[(int)MEDIA_SCHEDULE_TYPE.MEDIA_SCHEDULE_TYPE_SIZE];
             this.duration[0].preDuration = 0;
             this.duration[0].postDuration = 10;
             this.duration[1].preDuration = 0;
