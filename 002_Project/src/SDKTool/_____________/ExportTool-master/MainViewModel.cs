@@ -134,8 +134,7 @@ namespace ExportTool
         {
             get
             {
-                string strConn = "Provider=Microsoft.Jet.OLEDB.4.0;Data Source=" + AimDbFile + ";Extended Properties=Excel 8.0;";
-                return strConn;
+                return "Provider=Microsoft.Jet.OLEDB.4.0;Data Source=" + AimDbFile + ";Extended Properties=Excel 8.0;";
             }
         }
 
@@ -754,7 +753,7 @@ namespace ExportTool
             }
             ObservableCollection<ChooseTable> tempChooseSysParameter = new ObservableCollection<ChooseTable>();//系统运行参数
             ObservableCollection<ChooseTable> tempChooseIDUParameter = new ObservableCollection<ChooseTable>();//室内机运行参数
-            ObservableCollection<ChooseTable> tempChooseODUParameter = new ObservableCollection<ChooseTable>();;//室外机运行参数
+            ObservableCollection<ChooseTable> tempChooseODUParameter = new ObservableCollection<ChooseTable>();//室外机运行参数
             if (deviceVarSetDB.BitVarDbSet != null)
                 foreach (IBitVarDb item in deviceVarSetDB.BitVarDbSet.BitVarDbs
                     .OrderBy(x => x.Order)
@@ -771,7 +770,7 @@ namespace ExportTool
                             {
                                 lastValue = pwt.Value == null ? "null" : pwt.Value.ToString();
                             });
-                            value += "'" + lastValue.ToString().Replace("'", "''") + "',";
+                            value += "'" + lastValue.Replace("'", "''") + "',";
                             columns += item.Name + ",";
                         }
                     }
@@ -804,7 +803,7 @@ namespace ExportTool
                             {
                                 lastValue = pwt.Value == null ? "null" : item.Attr.Contains("Code") ? _getState((short)pwt.Value.Value) : pwt.Value.ToString();
                             });
-                            value += "'" + lastValue.ToString().Replace("'", "''") + "',";
+                            value += "'" + lastValue.Replace("'", "''") + "',";
                             columns += item.Name + ",";
                         }
                     }
@@ -837,7 +836,7 @@ namespace ExportTool
                             {
                                 lastValue = pwt.Value == null ? "null" : pwt.Value.ToString();
                             });
-                            value += "'" + lastValue.ToString().Replace("'", "''") + "',";
+                            value += "'" + lastValue.Replace("'", "''") + "',";
                             columns += item.Name + ",";
                         }
                     }
@@ -869,7 +868,7 @@ namespace ExportTool
                             {
                                 lastValue = pwt.Value == null ? "null" : pwt.Value.ToString();
                             });
-                            value += "'" + lastValue.ToString().Replace("'", "''") + "',";
+                            value += "'" + lastValue.Replace("'", "''") + "',";
                             columns += item.Name + ",";
                         }
                     }
@@ -912,7 +911,7 @@ namespace ExportTool
                                     lastValue = "null";
                                 }
                             });
-                            value += "'" + lastValue.ToString().Replace("'", "''") + "',";
+                            value += "'" + lastValue.Replace("'", "''") + "',";
                             columns += item.Name + ",";
                         }
                     }
@@ -944,7 +943,7 @@ namespace ExportTool
                             {
                                 lastValue = pwt.Value == null ? "null" : item.Attr.Contains("Code") ? _getState(pwt.Value.Value) : pwt.Value.ToString();
                             });
-                            value += "'" + lastValue.ToString().Replace("'", "''") + "',";
+                            value += "'" + lastValue.Replace("'", "''") + "',";
                             columns += item.Name + ",";
                         }
                     }
@@ -976,7 +975,7 @@ namespace ExportTool
                             {
                                 lastValue = pwt.Value == null ? "null" : item.Attr.Contains("ReleaseTime") ? _getState(pwt.Value.Value) : pwt.Value.ToString();
                             });
-                            value += "'" + lastValue.ToString().Replace("'", "''") + "',";
+                            value += "'" + lastValue.Replace("'", "''") + "',";
                             columns += item.Name + ",";
                         }
                     }
@@ -1172,7 +1171,7 @@ namespace ExportTool
                     conn.Open();
                     using (OleDbCommand cmd = conn.CreateCommand())
                     {
-                        cmd.CommandText = sql.ToString();
+                        cmd.CommandText = sql;
                         cmd.ExecuteNonQuery();
                     }
                     conn.Close();
@@ -1197,7 +1196,6 @@ namespace ExportTool
         /// <returns></returns>
         private string GetTrueTableName(string name, DateTime startTime, DateTime endTime)
         {
-            string outName = name;
             try
             {
                 using (OleDbConnection conn = new OleDbConnection(ConnectString))
@@ -1225,7 +1223,7 @@ namespace ExportTool
             {
                 System.Console.WriteLine("GetTrueTableName:" + ex.Message);
             }
-            return outName;
+            return name;
         }
         /// <summary>
         /// 读取 挑选运行参数
@@ -1429,14 +1427,13 @@ namespace ExportTool
         /// <returns></returns>
         private string _getState(int pvValue)
         {
-            int code = pvValue;
-            byte year = (byte)(code >> 24);
+            byte year = (byte)(pvValue >> 24);
             year = _modifyValue(year);
-            byte month = (byte)((code & 0xFF0000) >> 16);
+            byte month = (byte)((pvValue & 0xFF0000) >> 16);
             month = _modifyValue(month);
-            byte day = (byte)((code & 0xFF00) >> 8);
+            byte day = (byte)((pvValue & 0xFF00) >> 8);
             day = _modifyValue(day);
-            int ms = (int)(code & 0xFF);
+            int ms = pvValue & 0xFF;
             return string.Format("{0:D2}/{1:D2}/{2:D2}({3:D2})  ", year, month, day, ms);
         }
         private byte _modifyValue(byte rawValue)
