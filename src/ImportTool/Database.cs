@@ -1066,7 +1066,7 @@ COST 100;
                     }
                 }
             }
-            catch(Exception e)
+            catch(Exception)
             {
                 throw new Exception("Migration table does not exist. You need to check that SM database file is properly exported.");
             }
@@ -1101,7 +1101,7 @@ COST 100;
                     }
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 throw new Exception("Migration table does not exist. You need to check that SM database file is properly exported.");
             }
